@@ -27,7 +27,6 @@ public sealed class GameSession : IDisposable
         if (settings != null)
             File.WriteAllLines(ConfigFile, settings.SelectMany(s => new[] { "[" + s.Split('.')[0] + "]", s.Substring(s.IndexOf('.') + 1) }));
         Host = new Host(args.Split(' '));
-        Host.Frame();
     }
 
     public Host Host { get; }

@@ -14,7 +14,7 @@ namespace UnityEngine
 
         public Object() { m_order = ++s_created; s_live.Add(this); }
 
-        public string name { get; set; }
+        public virtual string name { get; set; }
 
         /// <summary>Stand-in only: every live object in creation order, for the host's frame loop and Resources.</summary>
         public static IReadOnlyList<Object> Live => s_live;
@@ -104,6 +104,9 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+
+        /// <summary>A component's name is its GameObject's.</summary>
+        public override string name { get => gameObject.name; set => gameObject.name = value; }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
 
