@@ -20,16 +20,17 @@ public sealed class GameSession : IDisposable
     readonly string _folder = Path.Combine(Path.GetTempPath(), "br-test-" + Guid.NewGuid().ToString("N"));
     int _mark;
 
-    public GameSession(string[] settings = null, string args = "--server 24560 --id 76561198000000001")
+    public GameSession(string[] settings = null, string args = "--server 24560 --id 76561198000000001", bool realTime = false)
     {
         Directory.CreateDirectory(Path.Combine(_folder, "BepInEx", "config"));
         Directory.SetCurrentDirectory(_folder);
         if (settings != null)
             File.WriteAllLines(ConfigFile, settings.SelectMany(s => new[] { "[" + s.Split('.')[0] + "]", s.Substring(s.IndexOf('.') + 1) }));
-        Host = new Host(args.Split(' '));
+        Host = new Host(args.Split(' '), realTime);
     }
 
     public Host Host { get; }
+    public string Folder => _folder;
     public Player Player => Player.m_localPlayer;
 
     /// <summary>
@@ -40,6 +41,13 @@ public sealed class GameSession : IDisposable
     {
         foreach (var line in lines) { Host.Execute(line); Host.Run(0.3); }
         return Shown();
+    }
+
+    /// <summary>Runs frames until the condition holds, for at most the given seconds of host time.</summary>
+    public void Until(Func<bool> condition, double seconds = 20)
+    {
+        for (double end = Host.Now + seconds; !condition() && Host.Now < end;) Host.Run(0.05);
+        Assert.True(condition());
     }
 
     public string[] Shown()

@@ -40,7 +40,7 @@ public sealed class ZRpc : IDisposable
 
     public void SendHandshake(long uid, string hostName, ZDOID character) => Send(Handshake, p => { p.Write(uid); p.Write(hostName); p.Write(character); });
     public void SendRouted(ZPackage routed) => Send(Routed, p => p.Write(routed));
-    internal void SendZDO(ZDO zdo) => Send(ZdoData, zdo.Write);
+    public void SendZDO(ZDO zdo) => Send(ZdoData, zdo.Write);
 
     void Send(int kind, Action<ZPackage> body)
     {
