@@ -63,7 +63,6 @@ public sealed class GameSession : IDisposable
         World.Stop();
         Console.s_visible = TextInput.s_visible = Menu.s_active = InventoryGui.s_visible = Minimap.s_inTextInput = false;
         ZInput.VirtualKeyboardOpen = false;
-        PlayerPrefs.DeleteAll();
         // A later session starts later on the process clock, past the plug-in's 2 s language cache.
         Time.realtimeSinceStartupAsDouble = Host.Now + 10;
         Directory.SetCurrentDirectory(Path.GetTempPath());

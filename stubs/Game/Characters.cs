@@ -5,7 +5,7 @@ using UnityEngine;
 
 public class HitData
 {
-    public enum HitType { Undefined, PlayerHit, EnemyHit }
+    public enum HitType { Undefined }
     public HitDamage m_damage;
     public HitType m_hitType;
     public Vector3 m_point;
@@ -18,7 +18,7 @@ public struct HitDamage
 
 public class MessageHud
 {
-    public enum MessageType { TopLeft, Center }
+    public enum MessageType { Center }
 }
 
 /// <summary>Effects played when a status effect starts or stops: what the player sees of it.</summary>

@@ -65,12 +65,10 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>Saved preferences: nothing in this game saves any, so each key gives its default.</summary>
     public static class PlayerPrefs
     {
-        static readonly Dictionary<string, string> s_strings = new Dictionary<string, string>();
-        public static string GetString(string key, string defaultValue) => s_strings.TryGetValue(key, out var value) ? value : defaultValue;
-        public static void SetString(string key, string value) { s_strings[key] = value; }
-        public static void DeleteAll() { s_strings.Clear(); }
+        public static string GetString(string key, string defaultValue) => defaultValue;
     }
 
     public static class Debug
@@ -80,7 +78,7 @@ namespace UnityEngine
         public static void Log(object message) { Sink(message?.ToString()); }
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera }
 
     public class Camera : Behaviour { }
 

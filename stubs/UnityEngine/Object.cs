@@ -61,7 +61,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)_components[0];
-        public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) { _active = value; }
 

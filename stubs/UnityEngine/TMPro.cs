@@ -4,9 +4,9 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum FontStyles { Normal, Bold, Italic }
-    public enum TextAlignmentOptions { Left, Center, Right }
-    public enum TextWrappingModes { NoWrap, Normal }
+    public enum FontStyles { Normal, Bold }
+    public enum TextAlignmentOptions { Center }
+    public enum TextWrappingModes { NoWrap }
 
     public class TMP_FontAsset : ScriptableObject { }
 
