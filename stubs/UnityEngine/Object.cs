@@ -26,7 +26,9 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object target) { }
 
-        internal virtual void DestroyNow()
+        internal virtual void DestroyNow() { MarkDestroyed(); }
+
+        internal void MarkDestroyed()
         {
             _destroyed = true;
             s_live.Remove(this);
@@ -93,8 +95,9 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             foreach (var child in new List<Transform>(transform.Children)) child.gameObject.DestroyNow();
-            for (int i = _components.Count - 1; i >= 0; i--) _components[i].DestroyNow();
+            for (int i = _components.Count - 1; i > 0; i--) _components[i].DestroyNow();
             transform.SetParent(null, false);
+            transform.MarkDestroyed();
             base.DestroyNow();
         }
     }
@@ -121,7 +124,6 @@ namespace UnityEngine
 
         internal override void DestroyNow()
         {
-            if (this is Transform) return;
             gameObject.Detach(this);
             base.DestroyNow();
         }
@@ -167,6 +169,9 @@ namespace UnityEngine
         public Transform parent { get; private set; }
         public Vector3 position { get; set; }
         internal IReadOnlyList<Transform> Children => _children;
+
+        /// <summary>A transform goes only with its GameObject.</summary>
+        internal override void DestroyNow() { }
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
