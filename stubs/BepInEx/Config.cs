@@ -83,8 +83,13 @@ namespace BepInEx.Configuration
     {
         readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
         readonly BepInPlugin _owner;
+        Dictionary<(string, string), string> _fileValues;
 
-        public ConfigFile(string configPath, BepInPlugin owner) { ConfigFilePath = configPath; _owner = owner; }
+        public ConfigFile(string configPath, BepInPlugin owner)
+        {
+            ConfigFilePath = configPath; _owner = owner;
+            _fileValues = ReadFile();
+        }
 
         public string ConfigFilePath { get; }
 
@@ -96,17 +101,16 @@ namespace BepInEx.Configuration
             var entry = new ConfigEntry<T> { Section = section, Key = key, DefaultValue = defaultValue, Description = configDescription ?? new ConfigDescription("") };
             entry.BoxedValue = defaultValue;
             _entries.Add(entry);
-            var values = ReadFile();
-            if (values.TryGetValue((section, key), out var text)) Apply(entry, text);
+            if (_fileValues.TryGetValue((section, key), out var text)) Apply(entry, text);
             else Save();
             return entry;
         }
 
         public void Reload()
         {
-            var values = ReadFile();
+            _fileValues = ReadFile();
             foreach (var entry in _entries)
-                if (values.TryGetValue((entry.Section, entry.Key), out var text)) Apply(entry, text);
+                if (_fileValues.TryGetValue((entry.Section, entry.Key), out var text)) Apply(entry, text);
         }
 
         static void Apply(ConfigEntryBase entry, string text)
@@ -143,7 +147,7 @@ namespace BepInEx.Configuration
         /// <summary>Writes every bound entry, and keeps the values of entries not bound yet.</summary>
         void Save()
         {
-            var unbound = ReadFile().Where(v => !_entries.Any(e => (e.Section, e.Key) == v.Key)).ToList();
+            var unbound = _fileValues.Where(v => !_entries.Any(e => (e.Section, e.Key) == v.Key)).ToList();
             var text = new StringBuilder();
             text.AppendLine($"## Settings file was created by plugin {_owner.Name} v{_owner.Version}");
             text.AppendLine($"## Plugin GUID: {_owner.GUID}");
