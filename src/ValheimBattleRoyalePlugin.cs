@@ -270,7 +270,7 @@ namespace ValheimBattleRoyale
             {
                 string path = Config.ConfigFilePath;
                 _watcher = new FileSystemWatcher(Path.GetDirectoryName(path) ?? Paths.ConfigPath, Path.GetFileName(path));
-                _watcher.NotifyFilter = NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.CreationTime;
+                _watcher.NotifyFilter = NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.CreationTime | NotifyFilters.FileName;
                 _watcher.Changed += delegate { Interlocked.Exchange(ref _reloadPending, 1); };
                 _watcher.Created += delegate { Interlocked.Exchange(ref _reloadPending, 1); };
                 _watcher.Renamed += delegate { Interlocked.Exchange(ref _reloadPending, 1); };

@@ -64,5 +64,12 @@ public class HudConfigTests
         Assert.Single(game.Host.Output, l => l.EndsWith("Configuration reloaded."));
         Assert.Equal(22f, ZoneState.DamageAmount);
         Assert.Equal(revision + 1, Revision(game));
+
+        // An editor that saves by writing a new file and renaming it over the old one.
+        File.WriteAllText(GameSession.ConfigFile + ".tmp", File.ReadAllText(GameSession.ConfigFile).Replace("OutsideDamage = 22", "OutsideDamage = 30"));
+        File.Move(GameSession.ConfigFile + ".tmp", GameSession.ConfigFile, true);
+        Thread.Sleep(150);
+        game.Host.Run(0.5);
+        Assert.Equal(30f, ZoneState.DamageAmount);
     }
 }
