@@ -45,11 +45,9 @@ public static class World
         else net.Connect(connectHost, connectPort, hostName);
     }
 
-    /// <summary>Leaves the world: every object is destroyed.</summary>
+    /// <summary>Leaves the world: every object is destroyed, oldest first (a GameObject takes its parts along).</summary>
     public static void Stop()
     {
-        foreach (var o in new System.Collections.Generic.List<Object>(Object.Live))
-            if (o is GameObject go && go.transform.parent == null) Object.Destroy(go);
         foreach (var o in new System.Collections.Generic.List<Object>(Object.Live)) Object.Destroy(o);
     }
 }
