@@ -118,8 +118,6 @@ internal static class MinimapUpdatePatch
     private static bool CanUseMapInput(Minimap map)
     {
         if (ValheimBattleRoyalePlugin.IsTextInputActive()) return false;
-        if (Hud.instance != null && Hud.instance.m_buildUi != null && Hud.instance.m_buildUi.SearchFieldFocused)
-            return false;
 
         var imageObject = MapImageLargeField?.GetValue(map) as Graphic;
         if (imageObject == null || !imageObject.isActiveAndEnabled) return false;

@@ -481,6 +481,7 @@ namespace ValheimBattleRoyale
         {
             if (Console.instance != null && Console.IsVisible()) return true;
             if (Chat.instance != null && Chat.instance.HasFocus()) return true;
+            if (Hud.instance != null && Hud.instance.m_buildUi != null && Hud.instance.m_buildUi.SearchFieldFocused) return true;
             return TextInput.IsVisible() || Minimap.InTextInput() || Menu.IsActive() || InventoryGui.IsVisible() || ZInput.VirtualKeyboardOpen;
         }
 

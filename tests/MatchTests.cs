@@ -72,6 +72,9 @@ public class MatchTests
         Assert.Contains(Info("Battle Royale countdown started; match=3"), game.Do("br toggle"));
         Assert.Contains(Info("Battle Royale stopped."), game.Do("press F7"));
         Assert.Contains(Info("Battle Royale countdown started; match=5"), game.Do("press F7"));
+        Hud.instance.m_buildUi.SearchFieldFocused = true;
+        Assert.DoesNotContain(Info("Battle Royale stopped."), game.Do("press F7"));
+        Assert.True(ZoneState.Starting);
     }
 
     [Fact]
