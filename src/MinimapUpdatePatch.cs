@@ -91,7 +91,8 @@ internal static class MinimapUpdatePatch
                 if (!ZoneState.HasCurrent)
                 {
                     ValheimBattleRoyalePlugin.Log.LogInfo($"Map Shift+Click: initial zone at X={world.x:F0} Z={world.z:F0}");
-                    plugin.SendRequest("zone", world, plugin.InitialRadius.Value);
+                    // A radius of 0 asks the server for its own InitialRadius, as br zone without one.
+                    plugin.SendRequest("zone", world, 0f);
                 }
                 else
                 {

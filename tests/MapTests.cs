@@ -30,6 +30,13 @@ public class MapTests
     }
 
     [Fact]
+    public void AnInitialShiftClickTakesTheServersClampedInitialRadiusAsBrZoneDoes()
+    {
+        using var game = new GameSession(new[] { "Zone.InitialRadius = 200000" });
+        Assert.Contains(Info("Current zone: X=0 Z=0 R=100000"), game.Do("map", "mouse 960 540", Place));
+    }
+
+    [Fact]
     public void ClicksAreIgnoredWhileShrinkingTypingOffTheMapOrUnderAButton()
     {
         using var game = new GameSession(Fast);
