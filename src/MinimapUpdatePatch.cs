@@ -255,7 +255,7 @@ internal static class MinimapUpdatePatch
         }
 
         if (maxX <= minX || maxY <= minY) return false;
-        // GetWorldCorners gives screen coordinates with Y up; GUI has Y down, so the top edge
+        // WorldToScreenPoint gives screen coordinates with Y up; GUI has Y down, so the top edge
         // becomes Screen.height - maxY.
         screenRect = new Rect(minX, Screen.height - maxY, maxX - minX, maxY - minY);
         return true;
