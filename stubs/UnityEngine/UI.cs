@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI, UnityEngine.EventSystems and UnityEngine.SceneManagement: UI graphics and the pointer raycast.
+// Stand-in for UnityEngine.UI and UnityEngine.EventSystems: UI graphics and the pointer raycast.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.UI;
@@ -69,10 +69,4 @@ namespace UnityEngine.UI
     public class GraphicRaycaster : EventSystems.UIBehaviour { }
 
     public class Selectable : EventSystems.UIBehaviour { }
-}
-
-namespace UnityEngine.SceneManagement
-{
-    /// <summary>The namespace is imported but none of it is used; this keeps it in existence.</summary>
-    internal static class SceneNamespace { }
 }
