@@ -126,11 +126,11 @@ internal static class MinimapUpdatePatch
         // Screen-space overlay canvases use a null camera for screen-point tests.
         Camera eventCamera = canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay ? canvas.worldCamera : null;
         if (!RectTransformUtility.RectangleContainsScreenPoint(imageObject.rectTransform,
-                (Vector2)Input.mousePosition, eventCamera)) return false;
+                Input.mousePosition, eventCamera)) return false;
 
         var eventSystem = EventSystem.current;
         if (eventSystem == null) return false;
-        var data = new PointerEventData(eventSystem) { position = (Vector2)Input.mousePosition };
+        var data = new PointerEventData(eventSystem) { position = Input.mousePosition };
         var results = new List<RaycastResult>();
         eventSystem.RaycastAll(data, results);
         // The topmost raycast hit must be the map image or its child and not part of a button or
