@@ -335,8 +335,7 @@ internal static class MinimapUpdatePatch
             // Rotation changes GUI.matrix for everything drawn after it, so matrix and colour are
             // restored in finally even if drawing throws.
             GUIUtility.RotateAroundPivot(angle, a);
-            float length = delta.magnitude;
-            GUI.DrawTexture(new Rect(a.x, a.y - width * .5f, length, width), _lineTex);
+            GUI.DrawTexture(new Rect(a.x, a.y - width * .5f, delta.magnitude, width), _lineTex);
         }
         finally
         {

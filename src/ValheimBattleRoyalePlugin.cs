@@ -377,10 +377,9 @@ namespace ValheimBattleRoyale
                     if ((diagnostics.AckRevision < 0 && now - diagnostics.FirstSeenAt > 15) || (diagnostics.AckRevision >= 0 && now - diagnostics.LastStateAckAt > 15))
                         Diagnose("sync-peer-" + peer.m_uid, "No recent state ACK peer=" + peer.m_uid + "; check that both sides run 1.1.1.", true, 30);
                 }
-                List<long> stalePeers = new List<long>(_peers.Keys);
                 // Forgets peers that are no longer ready, together with their rate-limit and log
                 // keys, which all end in "-" plus the uid.
-                foreach (long peer in stalePeers) if (!current.Contains(peer)) { _peers.Remove(peer); foreach (string key in new List<string>(_rpcTimes.Keys)) if (key.EndsWith("-" + peer, StringComparison.Ordinal)) _rpcTimes.Remove(key); foreach (string key in new List<string>(_logTimes.Keys)) if (key.EndsWith("-" + peer, StringComparison.Ordinal)) _logTimes.Remove(key); }
+                foreach (long peer in new List<long>(_peers.Keys)) if (!current.Contains(peer)) { _peers.Remove(peer); foreach (string key in new List<string>(_rpcTimes.Keys)) if (key.EndsWith("-" + peer, StringComparison.Ordinal)) _rpcTimes.Remove(key); foreach (string key in new List<string>(_logTimes.Keys)) if (key.EndsWith("-" + peer, StringComparison.Ordinal)) _logTimes.Remove(key); }
                 Diagnose("server-summary", "Zone rev=" + _revision + " peers=" + current.Count + " " + ZoneState.Describe());
             }
             else
@@ -812,8 +811,7 @@ namespace ValheimBattleRoyale
                 // logging the same player twice.
                 long id = ZNet.GetUID(); if (seen.Add(id)) LogZonePresence(id, local.transform.position, now);
             }
-            List<long> stale = new List<long>(_presence.Keys);
-            foreach (long id in stale) if (!seen.Contains(id)) _presence.Remove(id);
+            foreach (long id in new List<long>(_presence.Keys)) if (!seen.Contains(id)) _presence.Remove(id);
         }
 
         void LogZonePresence(long id, Vector3 position, double now)
@@ -1131,18 +1129,16 @@ namespace ValheimBattleRoyale
         internal Vector3 GetEffectiveCurrentCenter()
         {
             if (ZoneState.Phase != ZonePhase.Shrinking || !ZoneState.HasNext) return ZoneState.CurrentCenter;
-            float duration = ZoneState.ShrinkSeconds;
             // Linear interpolation over the shrink. Example: radius 1000 shrinking to 500 over 180
             // s reads about 833.3 after 60 s. t is clamped to 1 once the duration has passed.
-            float t = Mathf.Clamp01((float)((ServerTime() - ZoneState.PhaseStartedAt) / duration));
+            float t = Mathf.Clamp01((float)((ServerTime() - ZoneState.PhaseStartedAt) / ZoneState.ShrinkSeconds));
             return Vector3.Lerp(ZoneState.ShrinkFromCenter, ZoneState.NextCenter, t);
         }
 
         internal float GetEffectiveCurrentRadius()
         {
             if (ZoneState.Phase != ZonePhase.Shrinking || !ZoneState.HasNext) return ZoneState.CurrentRadius;
-            float duration = ZoneState.ShrinkSeconds;
-            float t = Mathf.Clamp01((float)((ServerTime() - ZoneState.PhaseStartedAt) / duration));
+            float t = Mathf.Clamp01((float)((ServerTime() - ZoneState.PhaseStartedAt) / ZoneState.ShrinkSeconds));
             return Mathf.Lerp(ZoneState.ShrinkFromRadius, ZoneState.NextRadius, t);
         }
 
@@ -1175,9 +1171,7 @@ namespace ValheimBattleRoyale
             // language.
             string raw = PlayerPrefs.GetString("language", "");
             if (string.IsNullOrEmpty(raw)) raw = PlayerPrefs.GetString("Language", "");
-            string fallback = string.IsNullOrEmpty(raw) ? Application.systemLanguage.ToString() : raw;
-            _selectedLanguage = fallback;
-            return fallback;
+            return _selectedLanguage = string.IsNullOrEmpty(raw) ? Application.systemLanguage.ToString() : raw;
         }
 
         static string Localize(string english, string russian)
@@ -1192,8 +1186,7 @@ namespace ValheimBattleRoyale
             // default TMP font is used.
             if (Instance != null && LocalClock() < Instance._nextFontProbe) return TMP_Settings.defaultFontAsset;
             if (Instance != null) Instance._nextFontProbe = LocalClock() + 2;
-            TMP_FontAsset[] fonts = Resources.FindObjectsOfTypeAll<TMP_FontAsset>();
-            foreach (TMP_FontAsset font in fonts)
+            foreach (TMP_FontAsset font in Resources.FindObjectsOfTypeAll<TMP_FontAsset>())
                 if (font != null && font.name.Equals("Valheim-Norsebold", StringComparison.OrdinalIgnoreCase))
                 {
                     _valheimNorseBold = font;
