@@ -1315,13 +1315,13 @@ namespace ValheimBattleRoyale
                 Rect anchor;
                 if (!MinimapUpdatePatch.TryGetSmallMinimapScreenRect(Minimap.instance, out anchor))
                     anchor = new Rect(Screen.width - 320f, 245f, 300f, 70f);
-                float modWidth = Mathf.Min(Mathf.Max(300f, anchor.width), Screen.width);
-                float left = Mathf.Clamp(anchor.xMax - modWidth, 0f, Mathf.Max(0f, Screen.width - modWidth));
+                float hudWidth = Mathf.Min(Mathf.Max(300f, anchor.width), Screen.width);
+                float left = Mathf.Clamp(anchor.xMax - hudWidth, 0f, Mathf.Max(0f, Screen.width - hudWidth));
                 // Leaves 72 px below the top for the title row and the timer row, which starts 27
                 // px lower and is 34 px tall.
                 float top = Mathf.Clamp(anchor.yMax + 8f, 0f, Mathf.Max(0f, Screen.height - 72f));
-                SetScreenRect(_hudTitle.rectTransform, new Rect(left, top, modWidth, 28f));
-                SetScreenRect(_hudTimer.rectTransform, new Rect(left, top + 27f, modWidth, 34f));
+                SetScreenRect(_hudTitle.rectTransform, new Rect(left, top, hudWidth, 28f));
+                SetScreenRect(_hudTimer.rectTransform, new Rect(left, top + 27f, hudWidth, 34f));
                 _hudTitle.text = title; _hudTimer.text = timer ?? "";
             }
             string status = "snapshot=" + _hasSnapshot + " phase=" + ZoneState.Phase + " title=" + show + " timer=" + !string.IsNullOrEmpty(timer) +
@@ -1339,13 +1339,13 @@ namespace ValheimBattleRoyale
             {
                 // The banner is text-sized and client-local. Clamp it to the visible canvas.
                 float size = SafeNumber(OutsideWarningFontSize.Value, 25, 12, 100);
-                float anchor = SafeNumber(OutsideWarningTopPercent.Value, 20, 0, 100);
+                float topPercent = SafeNumber(OutsideWarningTopPercent.Value, 20, 0, 100);
                 _hudDanger.fontSize = size;
                 // The banner is 1.8 × the font size tall. Example: size 25 at 20% on a 1080 px
                 // screen gives a height of 45 and a top of 193.5.
                 float height = Mathf.Min(Screen.height, size * 1.8f);
                 float width = Mathf.Max(1, Screen.width - 20);
-                float top = Mathf.Clamp(Screen.height * anchor / 100f - height / 2f, 0, Mathf.Max(0, Screen.height - height));
+                float top = Mathf.Clamp(Screen.height * topPercent / 100f - height / 2f, 0, Mathf.Max(0, Screen.height - height));
                 SetScreenRect(_hudDanger.rectTransform, new Rect((Screen.width - width) / 2f, top, width, height));
                 _hudDanger.text = Localize("YOU ARE OUTSIDE THE SAFE ZONE!", "ВЫ ВНЕ БЕЗОПАСНОЙ ЗОНЫ!");
             }
