@@ -375,7 +375,7 @@ namespace ValheimBattleRoyale
                     PeerDiagnostics diagnostics; if (!_peers.TryGetValue(peer.m_uid, out diagnostics)) { diagnostics = new PeerDiagnostics(); _peers[peer.m_uid] = diagnostics; Diagnose("join-" + peer.m_uid, "Ready peer=" + peer.m_uid + " character=" + peer.m_characterID, false, 0); }
                     SendState(peer.m_uid);
                     if ((diagnostics.AckRevision < 0 && now - diagnostics.FirstSeenAt > 15) || (diagnostics.AckRevision >= 0 && now - diagnostics.LastStateAckAt > 15))
-                        Diagnose("sync-peer-" + peer.m_uid, "No recent state ACK peer=" + peer.m_uid + "; check that both sides run 1.1.1.", true, 30);
+                        Diagnose("sync-peer-" + peer.m_uid, "No recent state ACK peer=" + peer.m_uid + "; check that both sides run " + VERSION + ".", true, 30);
                 }
                 // Forgets peers that are no longer ready, together with their rate-limit and log
                 // keys, which all end in "-" plus the uid.
@@ -862,7 +862,7 @@ namespace ValheimBattleRoyale
                     PeerDiagnostics diagnostics; if (!_peers.TryGetValue(peer.m_uid, out diagnostics)) { diagnostics = new PeerDiagnostics(); _peers[peer.m_uid] = diagnostics; }
                     // Damage is sent as an RPC to the owning process of the exact character
                     // and applied there. It is deferred until the target has acknowledged a State packet.
-                    if (diagnostics.AckRevision < 0) { SendState(peer.m_uid); Diagnose("damage-handshake-" + peer.m_uid, "Damage deferred peer=" + peer.m_uid + "; waiting for 1.1.1 state ACK.", LocalClock() - diagnostics.FirstSeenAt > 15, 30); continue; }
+                    if (diagnostics.AckRevision < 0) { SendState(peer.m_uid); Diagnose("damage-handshake-" + peer.m_uid, "Damage deferred peer=" + peer.m_uid + "; waiting for " + VERSION + " state ACK.", LocalClock() - diagnostics.FirstSeenAt > 15, 30); continue; }
                     // A peer that acknowledged an older revision is sent the current state again
                     // alongside the damage, so its revision check can pass on a later tick.
                     if (diagnostics.AckRevision != _revision) SendState(peer.m_uid);

@@ -107,7 +107,7 @@ internal static class ZoneState
             !Valid(damageTick, 0.1f, 3600f) || !Valid(damageAmount, 0f, 100000f) ||
             !ValheimBattleRoyalePlugin.Finite(phaseStart) ||
             !ValheimBattleRoyalePlugin.Finite(matchStart) ||
-            phaseStart < 0d || matchStart < 0d || phase < 0 || phase > 2 ||
+            phaseStart < 0d || matchStart < 0d || phase < (int)ZonePhase.Idle || phase > (int)ZonePhase.Shrinking ||
             (running && starting) ||
             ((running || starting || hasNext) && !hasCurrent) ||
             (hasCurrent && curRadius < 1f) ||
