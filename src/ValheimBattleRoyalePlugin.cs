@@ -243,8 +243,8 @@ namespace ValheimBattleRoyale
         void BindConfig()
         {
             StartHotkey = Config.Bind("Controls", "StartHotkey", new KeyboardShortcut(KeyCode.F7), "Start/stop match request from an admin client.");
-                        PlaceZoneHotkey = Config.Bind("Controls", "PlaceZoneHotkey", new KeyboardShortcut(KeyCode.Mouse0, KeyCode.LeftShift), "Place or move a zone on the large map. Mouse0 = left mouse button; Mouse1 = right mouse button; Mouse2 = middle mouse button (wheel click). Example: Mouse0 + LeftShift.");
-                        CancelZoneHotkey = Config.Bind("Controls", "CancelZoneHotkey", new KeyboardShortcut(KeyCode.Mouse0, KeyCode.LeftControl), "Cancel the next/current zone on the large map. Mouse0 = left mouse button; Mouse1 = right mouse button; Mouse2 = middle mouse button (wheel click). Example: Mouse0 + LeftControl.");
+            PlaceZoneHotkey = Config.Bind("Controls", "PlaceZoneHotkey", new KeyboardShortcut(KeyCode.Mouse0, KeyCode.LeftShift), "Place or move a zone on the large map. Mouse0 = left mouse button; Mouse1 = right mouse button; Mouse2 = middle mouse button (wheel click). Example: Mouse0 + LeftShift.");
+            CancelZoneHotkey = Config.Bind("Controls", "CancelZoneHotkey", new KeyboardShortcut(KeyCode.Mouse0, KeyCode.LeftControl), "Cancel the next/current zone on the large map. Mouse0 = left mouse button; Mouse1 = right mouse button; Mouse2 = middle mouse button (wheel click). Example: Mouse0 + LeftControl.");
             StartCountdown = Config.Bind("Match", "StartCountdown", 10f, "Seconds between admin start and actual match start. Damage is disabled during this countdown.");
             InitialRadius = Config.Bind("Zone", "InitialRadius", 3000f, "Initial safe-zone radius used by Shift+LeftClick / br zone when radius is omitted.");
             NextRadiusMultiplier = Config.Bind("Zone", "NextRadiusMultiplier", 0.5f, "Next-zone radius as a multiplier of the current radius. 0.5 = 50%. Used when an explicit radius is not supplied.");
