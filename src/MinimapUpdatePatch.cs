@@ -216,8 +216,8 @@ internal static class MinimapUpdatePatch
     }
 
     /// <summary>
-    /// Zwraca rect UV obrazu mapy (z uvRect) oraz jego prostokąt ekranowy
-    /// we współrzędnych GUI.
+    /// Returns the map image's UV rect (from uvRect) and its screen rect
+    /// in GUI coordinates.
     /// </summary>
     private static bool TryGetImageGeometry(object image, out Rect uvRect, out Rect screenRect)
     {
