@@ -740,7 +740,7 @@ namespace ValheimBattleRoyale
                     // Damage is held back until the peer has acknowledged at least one state. A
                     // client that has not, for example one running another version, would reject
                     // it anyway.
-                    if (diag.AckRevision < 0) { SendState(peer.m_uid); Diagnose("damage-handshake-" + peer.m_uid, "Damage deferred peer=" + peer.m_uid + "; waiting for 1.1.0 state ACK.", warning: LocalClock() - diag.FirstSeenAt > 15, interval: 30); continue; }
+                    if (diag.AckRevision < 0) { SendState(peer.m_uid); Diagnose("damage-handshake-" + peer.m_uid, "Damage deferred peer=" + peer.m_uid + "; waiting for " + VERSION + " state ACK.", warning: LocalClock() - diag.FirstSeenAt > 15, interval: 30); continue; }
                     // A peer behind the current revision gets fresh state now, so that it can
                     // accept this damage message.
                     if (diag.AckRevision != _revision) SendState(peer.m_uid);
@@ -761,8 +761,8 @@ namespace ValheimBattleRoyale
             Player local = Player.m_localPlayer;
             if (local != null && local.IsOwner() && !local.IsDead() && DistanceXZ(local.transform.position, GetEffectiveCurrentCenter()) > GetEffectiveCurrentRadius())
             {
-                float before, after; string legacyResult = ApplyAuthorizedZoneDamage(local, ZoneState.DamageAmount, out before, out after);
-                Diagnose("damage-local", "Listen-server damage=" + legacyResult + " hp=" + before + "->" + after, warning: legacyResult != "applied");
+                float before, after; string localResult = ApplyAuthorizedZoneDamage(local, ZoneState.DamageAmount, out before, out after);
+                Diagnose("damage-local", "Listen-server damage=" + localResult + " hp=" + before + "->" + after, warning: localResult != "applied");
             }
             Diagnose("damage-summary", "Damage tick=" + sequence + " inspected=" + inspected + " outside=" + outside + " missing=" + missing);
         }
@@ -1015,18 +1015,16 @@ namespace ValheimBattleRoyale
         internal Vector3 GetEffectiveCurrentCenter()
         {
             if (ZoneState.Phase != ZonePhase.Shrinking || !ZoneState.HasNext) return ZoneState.CurrentCenter;
-            float duration = ZoneState.ShrinkSeconds;
             // t is clamped to 0..1. For example, a radius from 1000 to 500 over 180 s at 90 s
             // gives t = 0.5 and radius 750. The centre moves in a straight line with the same t.
-            float t = Mathf.Clamp01((float)((ServerTime() - ZoneState.PhaseStartedAt) / duration));
+            float t = Mathf.Clamp01((float)((ServerTime() - ZoneState.PhaseStartedAt) / ZoneState.ShrinkSeconds));
             return Vector3.Lerp(ZoneState.ShrinkFromCenter, ZoneState.NextCenter, t);
         }
 
         internal float GetEffectiveCurrentRadius()
         {
             if (ZoneState.Phase != ZonePhase.Shrinking || !ZoneState.HasNext) return ZoneState.CurrentRadius;
-            float duration = ZoneState.ShrinkSeconds;
-            float t = Mathf.Clamp01((float)((ServerTime() - ZoneState.PhaseStartedAt) / duration));
+            float t = Mathf.Clamp01((float)((ServerTime() - ZoneState.PhaseStartedAt) / ZoneState.ShrinkSeconds));
             return Mathf.Lerp(ZoneState.ShrinkFromRadius, ZoneState.NextRadius, t);
         }
 
